@@ -26,7 +26,7 @@ internal sealed class NoSectionSeeder : ISectionSeeder
         return Array.Empty<BlockDefinition>();
     }
 
-    public (int Blocks, int Pages) CountSections(SeedTree tree)
+    public (int Pages, int Blocks) CountSections(SeedTree tree)
     {
         return (0, 0);
     }

@@ -105,7 +105,7 @@ internal sealed class SectionSeeder : ISectionSeeder
             .ToList();
 
     /// <inheritdoc />
-    public (int Blueprints, int Shared) CountSections(SeedTree tree)
+    public (int Pages, int Blocks) CountSections(SeedTree tree)
     {
         // Sections whose type derives from SectionData count as blueprints and all others as
         // shared; for example, five sections of which three are SectionData types give (3, 2).

@@ -1,0 +1,8 @@
+namespace RenleTra.Optimizely.ContentSeeder.Abstractions;
+
+/// What the host's content model offers the seeder.
+public interface IContentCapabilities
+{
+    /// Whether the host has Visual Builder sections.
+    bool SupportsSections { get; }
+}

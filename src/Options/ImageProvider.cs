@@ -1,0 +1,10 @@
+namespace RenleTra.Optimizely.ContentSeeder.Options;
+
+/// How a seeded image is drawn; Default leaves the choice to the image source.
+public enum ImageProvider
+{
+    Default,
+    Gradient,
+    Solid,
+    Noise,
+}
