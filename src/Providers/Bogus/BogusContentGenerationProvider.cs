@@ -1,6 +1,8 @@
 /*
- * The default content generation provider. It fills each property it is given from the Bogus
- * property map, with a Faker in the language's locale (English when Bogus has none for it). Rich
+ * The default content generation provider. It fills each property it is given with a Faker in
+ * the language's locale (English when Bogus has none for it): from the running definition's rule
+ * set for the content type when SeedInstanceScope names one that has the property, otherwise
+ * from the Bogus property map. Rich
  * text goes through the rich text converter; a property named in the image sizes gets a new
  * stored image; a local block or a list of blocks is made and filled in turn. Content areas and
  * other references are left alone: the seeders place blocks and link pages themselves. Inside a
@@ -22,6 +24,7 @@ public sealed class BogusContentGenerationProvider(
     IRichTextConverter richText,
     IContentModelAdapter model,
     IImageContentFactory images,
+    ISeedDefinitionAccessor definitions,
     ILogger<BogusContentGenerationProvider> logger)
     : IContentGenerationProvider, IDescribesProvider
 {
@@ -50,6 +53,7 @@ public sealed class BogusContentGenerationProvider(
     {
         // A Faker is not thread-safe, so each call gets its own.
         var faker = new Faker(LocaleFor(language));
+        var rules = RulesFor(contentType);
 
         foreach (var property in properties)
         {
@@ -62,7 +66,7 @@ public sealed class BogusContentGenerationProvider(
                 continue;
             }
 
-            Fill(content, property, faker);
+            Fill(content, property, faker, rules);
         }
     }
 
@@ -96,9 +100,20 @@ public sealed class BogusContentGenerationProvider(
         }
     }
 
-    private void Fill(object content, PropertyInfo property, Faker faker)
+    /// <summary>The generators of the definition's rule set for the type, under the current instance.</summary>
+    private IReadOnlyDictionary<string, Func<Faker, object?>>? RulesFor(Type type)
+        => definitions.Current?.Generators?.Find(type, SeedInstanceScope.Current);
+
+    private void Fill(object content, PropertyInfo property, Faker faker, IReadOnlyDictionary<string, Func<Faker, object?>>? rules)
     {
         var type = property.PropertyType;
+
+        // A rule set's generator wins over everything but the image sizes.
+        if (rules is not null && rules.TryGetValue(property.Name, out var rule))
+        {
+            Assign(content, property, rule(faker));
+            return;
+        }
 
         // Placed and linked by the seeders, or set from the image sizes.
         if (model.IsContentArea(type) || model.IsContentReference(type))
@@ -128,13 +143,25 @@ public sealed class BogusContentGenerationProvider(
             return;
         }
 
-        var isRichText = richText.IsRichText(type);
-        if (!propertyMap.TryGenerate(property, isRichText, faker, out var value) || value is null)
+        if (propertyMap.TryGenerate(property, richText.IsRichText(type), faker, out var value))
+        {
+            Assign(content, property, value);
+        }
+    }
+
+    /// <summary>
+    /// Sets a generated value: a string on rich text as HTML, a fitting value as it is, anything
+    /// else on a string property as text. Null, or a value that does not fit, leaves the property.
+    /// </summary>
+    private void Assign(object content, PropertyInfo property, object? value)
+    {
+        var type = property.PropertyType;
+        if (value is null)
         {
             return;
         }
 
-        if (isRichText && value is string html)
+        if (value is string html && richText.IsRichText(type))
         {
             property.SetValue(content, richText.FromHtml(html));
         }
@@ -160,6 +187,7 @@ public sealed class BogusContentGenerationProvider(
     private void FillBlock(object block, Faker faker, bool fillAll)
     {
         var blockType = model.GetOriginalType(block) ?? block.GetType();
+        var rules = RulesFor(blockType);
         foreach (var property in blockType.GetProperties(BindingFlags.Instance | BindingFlags.Public))
         {
             if (!property.CanWrite || model.FrameworkPropertyNames.Contains(property.Name))
@@ -172,7 +200,7 @@ public sealed class BogusContentGenerationProvider(
                 || model.IsLocalBlock(property.PropertyType)
                 || IsEmpty(property.GetValue(block)))
             {
-                Fill(block, property, faker);
+                Fill(block, property, faker, rules);
             }
         }
     }
