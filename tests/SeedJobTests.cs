@@ -1,0 +1,136 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using EPiServer;
+using EPiServer.Core;
+using ExampleHost;
+using Microsoft.Extensions.DependencyInjection;
+using RenleTra.MicroMediator.Abstractions;
+using RenleTra.Optimizely.ContentSeeder.Abstractions;
+using RenleTra.Optimizely.ContentSeeder.Application;
+
+namespace RenleTra.Optimizely.ContentSeeder.Tests;
+
+/// The commands and queries as AddContentSeeder registers them in the example host.
+public sealed class SeedJobTests : IAsyncLifetime
+{
+    private readonly HostFixture _host = new();
+
+    public Task InitializeAsync()
+    {
+        _host.CreateClient();
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync() => await _host.DisposeAsync();
+
+    private async Task<T> SendAsync<T>(IRequest<T> request)
+    {
+        await using var scope = _host.Services.CreateAsyncScope();
+        return await scope.ServiceProvider.GetRequiredService<IMediator>().SendAsync(request);
+    }
+
+    private async Task<IReadOnlyList<ContentSeederRecord>> RecordsAsync() =>
+        await _host.Services.GetRequiredService<ISeedTracker>().GetByDefinitionAsync("sample", default);
+
+    private IContentLoader Loader => _host.Services.GetRequiredService<IContentLoader>();
+
+    [Fact]
+    public async Task SeedCreatesTheTreeOnceAndTellsTheHandlers()
+    {
+        Assert.Equal(["sample"], await SendAsync(new GetDefinitionIdsQuery()));
+
+        await SendAsync(new SeedCommand(null));
+
+        var records = await RecordsAsync();
+        Assert.NotEmpty(records);
+        Assert.All(records, r => Assert.False(r.IsPartial));
+        Assert.Equal([null], _host.Completed.Calls);
+
+        var start = Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+        Assert.False(string.IsNullOrWhiteSpace(start.Heading));
+        Assert.Contains("<p>", start.MainBody!.ToString());
+        Assert.Contains(start.Video, new[] { "https://www.youtube.com/watch?v=aqz-KE-bpKQ", "https://vimeo.com/76979871" });
+        var image = Loader.Get<ImageFile>(start.HeroImage!);
+        var bytes = image.BinaryData!.ReadAllBytes();
+        Assert.Equal((1200, 600), (ReadInt(bytes, 16), ReadInt(bytes, 20)));
+        Assert.Equal(3, Loader.GetChildren<ArticlePage>(start.ContentLink).Count());
+        Assert.Contains(Loader.GetChildren<ArticlePage>(start.ContentLink), a => a.ContentLink.ID == start.FeaturedArticle!.ID);
+        Assert.Equal(2, start.MainContentArea!.Items.Count);
+        Assert.Contains(records, r => r.Language == "sv");
+
+        await SendAsync(new SeedCommand("sample"));
+
+        Assert.Equal(records.Count, (await RecordsAsync()).Count);
+        Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+    }
+
+    [Fact]
+    public async Task DryRunCountsWhatASeedWouldCreate()
+    {
+        var before = Assert.Single((await SendAsync(new DryRunQuery(null))).Definitions);
+        Assert.True(before.WouldCreate > 0);
+        Assert.Equal(["en", "sv"], before.Languages);
+
+        await SendAsync(new SeedCommand("sample"));
+
+        var after = Assert.Single((await SendAsync(new DryRunQuery("sample"))).Definitions);
+        Assert.Equal(0, after.WouldCreate);
+        Assert.False(after.Changed);
+        Assert.Empty(await SendAsync(new GetChangedDefinitionsQuery()));
+    }
+
+    [Fact]
+    public async Task ReseedReplacesAndDeleteRemovesTheContent()
+    {
+        await SendAsync(new SeedCommand(null));
+        var first = Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage)).ContentLink;
+
+        await SendAsync(new ReseedCommand("sample"));
+
+        var second = Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage)).ContentLink;
+        Assert.NotEqual(first.ID, second.ID);
+        Assert.Equal(2, _host.Completed.Calls.Count);
+
+        await SendAsync(new DeleteAllCommand(null));
+
+        Assert.Empty(await RecordsAsync());
+        Assert.Empty(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+    }
+
+    [Fact]
+    public async Task ApiServesTheDashboardAndRunsOperations()
+    {
+        var client = _host.CreateClient();
+        // A definition the site no longer registers drops out of the status.
+        await _host.Services.GetRequiredService<ISeedTracker>().InsertAsync(new ContentSeederRecord
+        {
+            Id = Guid.NewGuid(), SeedDefinitionId = "retired", ContentType = "Page", Language = "en",
+            CreatedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow,
+        }, default);
+
+        var page = await client.GetStringAsync("/contentseeder");
+        Assert.Contains("api/contentseeder", page);
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/contentseeder/seed?definitionId=nope", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsync("/api/contentseeder/cancel", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync("/api/contentseeder/seed", null)).StatusCode);
+
+        JsonElement status;
+        do
+        {
+            await Task.Delay(100);
+            status = await client.GetFromJsonAsync<JsonElement>("/api/contentseeder/status");
+        }
+        while (status.GetProperty("operation").GetProperty("isRunning").GetBoolean());
+
+        Assert.Equal("Completed", status.GetProperty("operation").GetProperty("outcome").GetString());
+        var definition = Assert.Single(status.GetProperty("definitions").EnumerateArray());
+        Assert.Equal("sample", definition.GetProperty("seedDefinitionId").GetString());
+        Assert.True(definition.GetProperty("pages").GetInt32() > 0);
+        Assert.Equal("Bogus", status.GetProperty("providers").GetProperty("text").GetProperty("name").GetString());
+    }
+
+    private static int ReadInt(byte[] bytes, int offset) =>
+        bytes[offset] << 24 | bytes[offset + 1] << 16 | bytes[offset + 2] << 8 | bytes[offset + 3];
+}
