@@ -1,0 +1,16 @@
+// Stand-in for the CMS host's API: the access a caller needs for an operation. The stand-in keeps
+// no access lists, so every caller has full access and any level is met.
+namespace EPiServer.Security;
+
+[Flags]
+public enum AccessLevel
+{
+    NoAccess = 0,
+    Read = 1,
+    Create = 2,
+    Edit = 4,
+    Delete = 8,
+    Publish = 16,
+    Administer = 32,
+    FullAccess = Read | Create | Edit | Delete | Publish | Administer,
+}
