@@ -2,6 +2,7 @@
  * The add-on's one start: registers every service the dashboard, the API, the hosted service and
  * the orchestrator take, with the defaults that the builder's Use methods then replace.
  */
+using EPiServer;
 using EPiServer.Core;
 using EPiServer.Construction;
 using EPiServer.DataAbstraction;

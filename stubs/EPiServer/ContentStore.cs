@@ -220,6 +220,14 @@ internal sealed class ContentStore : IContentRepository
         }
     }
 
+    internal bool Exists(ContentReference contentLink)
+    {
+        lock (_lock)
+        {
+            return Find(contentLink, null) is not null;
+        }
+    }
+
     private T Load<T>(ContentReference contentLink, CultureInfo? language) where T : IContentData
     {
         lock (_lock)
