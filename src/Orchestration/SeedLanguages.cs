@@ -4,7 +4,7 @@ using RenleTra.Optimizely.ContentSeeder.Options;
 namespace RenleTra.Optimizely.ContentSeeder.Orchestration;
 
 /// The languages one run of a definition works in: the master first, then the additional ones.
-internal sealed record SeedLanguages(string Master, IReadOnlyList<string> Additional)
+internal sealed record SeedLanguages(string Master, string[] Additional)
 {
     public IReadOnlyList<string> All { get; } = [Master, .. Additional];
 
@@ -18,7 +18,7 @@ internal sealed record SeedLanguages(string Master, IReadOnlyList<string> Additi
             .Where(language => !string.Equals(language, master, StringComparison.OrdinalIgnoreCase)
                 && !definition.ExtraLanguages.Contains(language, StringComparer.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .ToList();
+            .ToArray();
         return new SeedLanguages(master, additional);
     }
 }

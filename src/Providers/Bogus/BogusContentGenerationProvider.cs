@@ -138,7 +138,7 @@ public sealed class BogusContentGenerationProvider(
         if (model.IsLocalBlock(type))
         {
             var block = property.GetValue(content) ?? model.CreateBlock(type);
-            FillBlock(block, faker, fillAll: model.IsCultureSpecific(property));
+            FillBlock(block, faker, fillAll: !LanguageVersionScope.IsActive || model.IsCultureSpecific(property));
             property.SetValue(content, block);
             return;
         }
