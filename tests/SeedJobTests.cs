@@ -131,6 +131,37 @@ public sealed class SeedJobTests : IAsyncLifetime
         Assert.Equal("Bogus", status.GetProperty("providers").GetProperty("text").GetProperty("name").GetString());
     }
 
+    [Fact]
+    public async Task DeleteAsksBeforeTakingEditorPagesAndMovesThemOnRequest()
+    {
+        await SendAsync(new SeedCommand(null));
+        var repository = _host.Services.GetRequiredService<IContentRepository>();
+        var start = Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+        var archive = repository.GetDefault<ArticlePage>(ContentReference.RootPage);
+        archive.Name = "Archive";
+        var archiveRef = repository.Save(archive, EPiServer.DataAccess.SaveAction.Publish, EPiServer.Security.AccessLevel.NoAccess);
+        var editorPage = repository.GetDefault<ArticlePage>(start.ContentLink);
+        editorPage.Name = "Editor's own";
+        var editorRef = repository.Save(editorPage, EPiServer.DataAccess.SaveAction.Publish, EPiServer.Security.AccessLevel.NoAccess);
+        var client = _host.CreateClient();
+
+        var asked = await client.PostAsync("/api/contentseeder/delete", null);
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, asked.StatusCode);
+        var report = await asked.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(editorRef.ID, Assert.Single(report.GetProperty("pages").EnumerateArray()).GetProperty("contentId").GetInt32());
+        Assert.Contains(report.GetProperty("targets").EnumerateArray(), t => t.GetProperty("contentId").GetInt32() == archiveRef.ID);
+
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await client.PostAsync($"/api/contentseeder/delete?editorContent=move&moveTargetId={start.ContentLink.ID}", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted,
+            (await client.PostAsync($"/api/contentseeder/delete?editorContent=move&moveTargetId={archiveRef.ID}", null)).StatusCode);
+
+        while (_host.Services.GetRequiredService<SeedOperationMonitor>().Current.IsRunning)
+            await Task.Delay(50);
+        Assert.Empty(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+        Assert.Equal(editorRef.ID, Assert.Single(Loader.GetChildren<ArticlePage>(archiveRef)).ContentLink.ID);
+    }
+
     private static int ReadInt(byte[] bytes, int offset) =>
         bytes[offset] << 24 | bytes[offset + 1] << 16 | bytes[offset + 2] << 8 | bytes[offset + 3];
 }
