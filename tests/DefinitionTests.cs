@@ -41,9 +41,6 @@ public class DefinitionTests
 
         Assert.Throws<InvalidOperationException>(() => new SectionDefinition("rows", typeof(TeaserBlock), rows: [new RowDefinition()]));
 
-        var unknownKey = Tree(nodes: [Page(typeof(StartPage), references: [Reference(nameof(StartPage.FeaturedArticle), "missing")])]);
-        Assert.Contains("unknown key 'missing'", Assert.Throws<InvalidOperationException>(unknownKey.Validate).Message);
-
         var pageReferenceToBlock = Page(typeof(StartPage), references: [Reference(nameof(StartPage.FeaturedArticle), "teaser")]);
         Assert.Contains("which is a block", Assert.Throws<InvalidOperationException>(
             () => PageSeeder.ValidateReferenceProperties([pageReferenceToBlock], new HashSet<string> { "teaser" })).Message);

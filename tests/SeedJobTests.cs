@@ -58,6 +58,8 @@ public sealed class SeedJobTests : IAsyncLifetime
         Assert.Contains(Loader.GetChildren<ArticlePage>(start.ContentLink), a => a.ContentLink.ID == start.FeaturedArticle!.ID);
         Assert.Equal(2, start.MainContentArea!.Items.Count);
         Assert.Contains(records, r => r.Language == "sv");
+        var signup = Assert.Single(records, r => r is { ContentType: "SectionInstance", BlockDefinitionId: "signup", Language: "en" });
+        Assert.Equal(signup.ContentId, Assert.Single(Loader.GetChildren<LandingPage>(start.ContentLink)).Signup!.ID);
 
         await SendAsync(new SeedCommand("sample"));
 
@@ -143,6 +145,12 @@ public sealed class SeedJobTests : IAsyncLifetime
         var editorPage = repository.GetDefault<ArticlePage>(start.ContentLink);
         editorPage.Name = "Editor's own";
         var editorRef = repository.Save(editorPage, EPiServer.DataAccess.SaveAction.Publish, EPiServer.Security.AccessLevel.NoAccess);
+        // A page record left partial before its save names no page.
+        await _host.Services.GetRequiredService<ISeedTracker>().InsertAsync(new ContentSeederRecord
+        {
+            Id = Guid.NewGuid(), SeedDefinitionId = "sample", ContentType = "Page", Language = "en", IsPartial = true,
+            CreatedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow,
+        }, default);
         var client = _host.CreateClient();
 
         var asked = await client.PostAsync("/api/contentseeder/delete", null);

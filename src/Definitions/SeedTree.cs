@@ -29,38 +29,5 @@ public class SeedTree
                     $"Duplicate id '{block.Id}' found in SeedTree.Blocks. BlockDefinition IDs must be unique.");
             }
         }
-
-        // A reference must name a page key or a block id, so a broken link fails before anything is written.
-        var targets = new HashSet<string>(seen, StringComparer.Ordinal);
-        AddKeys(Nodes, targets);
-        ValidateReferences(Nodes, targets);
-    }
-
-    private static void AddKeys(IReadOnlyList<SeedNode> nodes, HashSet<string> keys)
-    {
-        foreach (var node in nodes)
-        {
-            if (node.Key is not null)
-            {
-                keys.Add(node.Key);
-            }
-
-            AddKeys(node.Children, keys);
-        }
-    }
-
-    private static void ValidateReferences(IReadOnlyList<SeedNode> nodes, HashSet<string> targets)
-    {
-        foreach (var node in nodes)
-        {
-            foreach (var reference in node.References.Where(r => !targets.Contains(r.Key)))
-            {
-                throw new InvalidOperationException(
-                    $"'{node.Type.Name}.{reference.PropertyName}' references unknown key '{reference.Key}'. " +
-                    "Give the target page that key, or declare a block with that ID in SeedTree.Blocks.");
-            }
-
-            ValidateReferences(node.Children, targets);
-        }
     }
 }

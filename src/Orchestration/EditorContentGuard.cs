@@ -94,9 +94,9 @@ public sealed class EditorContentGuard
             foreach (var record in await _seedTracker.GetByDefinitionAsync(definitionId, ct).ConfigureAwait(false))
             {
                 // Only records whose content type is exactly "Page" count, so block records are
-                // left out, and an id recorded under several definitions collapses to one entry in
-                // the set.
-                if (record.ContentType == "Page")
+                // left out; a partial record whose page has no id yet names no page; and an id
+                // recorded under several definitions collapses to one entry in the set.
+                if (record.ContentType == "Page" && record.ContentId != 0)
                 {
                     ids.Add(record.ContentId);
                 }

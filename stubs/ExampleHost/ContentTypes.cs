@@ -44,6 +44,8 @@ public class LandingPage : ExperienceData
 {
     [CultureSpecific]
     public virtual string? Heading { get; set; }
+
+    public virtual ContentReference? Signup { get; set; }
 }
 
 [ContentType]

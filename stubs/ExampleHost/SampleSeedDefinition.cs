@@ -28,7 +28,8 @@ public sealed class SampleSeedDefinition : ISeedDefinition
                 children:
                 [
                     Page(typeof(ArticlePage), count: 3, key: "first-article"),
-                    Experience(typeof(LandingPage), sections: [new SectionSlotAssignment("columns"), new SectionSlotAssignment("signup")]),
+                    Experience(typeof(LandingPage), sections: [new SectionSlotAssignment("columns"), new SectionSlotAssignment("signup")],
+                        references: [Reference(nameof(LandingPage.Signup), "signup")]),
                 ]),
         ],
         sections:
