@@ -6,8 +6,9 @@ using RenleTra.Optimizely.ContentSeeder.Abstractions;
 
 namespace RenleTra.Optimizely.ContentSeeder.Tests;
 
-/// The example host with its own tracker database and a seed-completed handler that counts calls.
-public sealed class HostFixture : WebApplicationFactory<Program>
+/// The example host with its own tracker database and a seed-completed handler that counts calls;
+/// <paramref name="configure"/> adds a test's own settings or services.
+public sealed class HostFixture(Action<IWebHostBuilder>? configure = null) : WebApplicationFactory<Program>
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("seeder-host").FullName;
 
@@ -17,6 +18,7 @@ public sealed class HostFixture : WebApplicationFactory<Program>
     {
         builder.UseSetting("ConnectionStrings:ContentSeeder", $"Data Source={Path.Combine(_folder, "seeder.db")}");
         builder.ConfigureServices(services => services.AddSingleton<ISeedCompletedHandler>(Completed));
+        configure?.Invoke(builder);
     }
 
     public override async ValueTask DisposeAsync()

@@ -1,20 +1,41 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using EPiServer;
+using Bogus;
 using EPiServer.Core;
+using EPiServer.VisualBuilder;
+using EPiServer.VisualBuilder.Compositions;
 using ExampleHost;
 using Microsoft.Extensions.DependencyInjection;
 using RenleTra.MicroMediator.Abstractions;
 using RenleTra.Optimizely.ContentSeeder.Abstractions;
 using RenleTra.Optimizely.ContentSeeder.Application;
+using RenleTra.Optimizely.ContentSeeder.Extensions;
 
 namespace RenleTra.Optimizely.ContentSeeder.Tests;
 
 /// The commands and queries as AddContentSeeder registers them in the example host.
 public sealed class SeedJobTests : IAsyncLifetime
 {
-    private readonly HostFixture _host = new();
+    private readonly HostFixture _host;
+    private int _cancelAtIntro;
+    private int _intros;
+
+    public SeedJobTests() => _host = new(builder => builder.ConfigureServices(services =>
+        new ContentSeederBuilder(services).ExtendBogusPropertyMap(map => map[nameof(ArticlePage.Intro)] = Intro)));
+
+    // Asks the dashboard to cancel the running seed when the armed article intro is generated.
+    private object? Intro(Faker faker)
+    {
+        if (Interlocked.Increment(ref _intros) == _cancelAtIntro)
+        {
+            Assert.Equal(HttpStatusCode.Accepted, _host.CreateClient().PostAsync("/api/contentseeder/cancel", null).Result.StatusCode);
+        }
+
+        return faker.Lorem.Paragraph();
+    }
 
     public Task InitializeAsync()
     {
@@ -34,6 +55,12 @@ public sealed class SeedJobTests : IAsyncLifetime
         await _host.Services.GetRequiredService<ISeedTracker>().GetByDefinitionAsync("sample", default);
 
     private IContentLoader Loader => _host.Services.GetRequiredService<IContentLoader>();
+
+    private async Task WaitForOperationAsync()
+    {
+        while (_host.Services.GetRequiredService<SeedOperationMonitor>().Current.IsRunning)
+            await Task.Delay(50);
+    }
 
     [Fact]
     public async Task SeedCreatesTheTreeOnceAndTellsTheHandlers()
@@ -65,6 +92,68 @@ public sealed class SeedJobTests : IAsyncLifetime
 
         Assert.Equal(records.Count, (await RecordsAsync()).Count);
         Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+    }
+
+    [Fact]
+    public async Task ExperiencePagesHoldTheLayoutTheirSlotsAskForInEveryLanguage()
+    {
+        await SendAsync(new SeedCommand("sample"));
+
+        var signup = (await RecordsAsync()).Single(r => r is { ContentType: "SectionInstance", Language: "en" });
+        var start = Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+        var landing = Assert.Single(Loader.GetChildren<LandingPage>(start.ContentLink)).ContentLink;
+        var mapper = _host.Services.GetRequiredService<ICompositionMapper>();
+        var teaserHeadings = new List<string?>();
+        foreach (var language in new[] { "en", "sv" })
+        {
+            Assert.True(Loader.TryGet(landing, CultureInfo.GetCultureInfo(language), out LandingPage page));
+            Assert.Collection(mapper.ToComposition(page, includeSectionLayouts: false)!.Nodes,
+                columns =>
+                {
+                    var section = Assert.IsType<SectionNode>(columns);
+                    Assert.IsType<ColumnsSection>(section.SectionData);
+                    var row = Assert.IsType<StructureNode>(Assert.Single(section.Nodes));
+                    var elements = row.Nodes.Select(column => Assert.IsType<ComponentNode>(Assert.Single(((StructureNode)column).Nodes)).Component).ToList();
+                    Assert.Equal([typeof(TeaserBlock), typeof(CallToActionBlock)], elements.Select(e => e.GetType()));
+                    teaserHeadings.Add(((TeaserBlock)elements[0]).Heading);
+                },
+                shared => Assert.Equal(signup.ContentId, Assert.IsType<ComponentNode>(shared).Component.ContentLink.ID));
+        }
+
+        // The branch's inline elements are written for its own language, not copied from the master.
+        Assert.NotEqual(teaserHeadings[0], teaserHeadings[1]);
+    }
+
+    [Fact]
+    public async Task StartUpSeedsOnlyWhenAsked()
+    {
+        Assert.Empty(await RecordsAsync());
+        Assert.Empty(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+
+        await using var seeding = new HostFixture(builder => builder.UseSetting("ContentSeeder:SeedOnStartup", "true"));
+        seeding.CreateClient();
+
+        Assert.NotEmpty(await seeding.Services.GetRequiredService<ISeedTracker>().GetByDefinitionAsync("sample", default));
+        Assert.Single(seeding.Services.GetRequiredService<IContentLoader>().GetChildren<StartPage>(ContentReference.RootPage));
+    }
+
+    [Fact]
+    public async Task CancelStopsASeedThatTheNextSeedFinishes()
+    {
+        _cancelAtIntro = 2;
+        Assert.Equal(HttpStatusCode.Accepted, (await _host.CreateClient().PostAsync("/api/contentseeder/seed", null)).StatusCode);
+        await WaitForOperationAsync();
+
+        Assert.Equal("Cancelled", _host.Services.GetRequiredService<SeedOperationMonitor>().Current.Outcome);
+        var kept = Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage)).ContentLink;
+        Assert.InRange(Loader.GetChildren<ArticlePage>(kept).Count(), 1, 2);
+
+        await SendAsync(new SeedCommand(null));
+
+        var start = Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage)).ContentLink;
+        Assert.Equal(kept.ID, start.ID);
+        Assert.Equal(3, Loader.GetChildren<ArticlePage>(start).Count());
+        Assert.All(await RecordsAsync(), r => Assert.False(r.IsPartial));
     }
 
     [Fact]
@@ -134,6 +223,17 @@ public sealed class SeedJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task MenuListsTheDashboardForCmsAdmins()
+    {
+        var menu = await _host.CreateClient().GetFromJsonAsync<JsonElement>("/episerver/menu");
+
+        var item = Assert.Single(menu.EnumerateArray(), i => i.GetProperty("text").GetString() == "Content Seeder");
+        Assert.Equal("/contentseeder/", item.GetProperty("url").GetString());
+        Assert.Equal("episerver:cmsadmin", item.GetProperty("authorizationPolicy").GetString());
+        Assert.Contains("api/contentseeder", await _host.CreateClient().GetStringAsync(item.GetProperty("url").GetString()));
+    }
+
+    [Fact]
     public async Task DeleteAsksBeforeTakingEditorPagesAndMovesThemOnRequest()
     {
         await SendAsync(new SeedCommand(null));
@@ -164,10 +264,21 @@ public sealed class SeedJobTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.Accepted,
             (await client.PostAsync($"/api/contentseeder/delete?editorContent=move&moveTargetId={archiveRef.ID}", null)).StatusCode);
 
-        while (_host.Services.GetRequiredService<SeedOperationMonitor>().Current.IsRunning)
-            await Task.Delay(50);
+        await WaitForOperationAsync();
         Assert.Empty(Loader.GetChildren<StartPage>(ContentReference.RootPage));
         Assert.Equal(editorRef.ID, Assert.Single(Loader.GetChildren<ArticlePage>(archiveRef)).ContentLink.ID);
+
+        // "anyway" takes the editor's pages with the seeded ones.
+        await SendAsync(new SeedCommand(null));
+        var again = repository.GetDefault<ArticlePage>(Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage)).ContentLink);
+        again.Name = "Editor's second";
+        var againRef = repository.Save(again, EPiServer.DataAccess.SaveAction.Publish, EPiServer.Security.AccessLevel.NoAccess);
+        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync("/api/contentseeder/delete?editorContent=anyway", null)).StatusCode);
+
+        await WaitForOperationAsync();
+        Assert.Empty(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+        Assert.False(Loader.TryGet(againRef, CultureInfo.GetCultureInfo("en"), out ArticlePage _));
+        Assert.Single(Loader.GetChildren<ArticlePage>(archiveRef));
     }
 
     private static int ReadInt(byte[] bytes, int offset) =>
