@@ -1,3 +1,7 @@
+/*
+ * What the host's content model offers the seeder: whether Visual Builder sections
+ * can be seeded.
+ */
 namespace RenleTra.Optimizely.ContentSeeder.Abstractions;
 
 /// What the host's content model offers the seeder.

@@ -1,3 +1,7 @@
+/*
+ * Holds the definition the running seed works on, one per scope, so providers can read its rule
+ * sets and owner id without having it passed to them.
+ */
 using RenleTra.Optimizely.ContentSeeder.Definitions;
 
 namespace RenleTra.Optimizely.ContentSeeder.Abstractions;

@@ -1,3 +1,7 @@
+/*
+ * A flag on the async flow, set while a language version of existing content is filled, so
+ * providers fill only the culture-specific values.
+ */
 namespace RenleTra.Optimizely.ContentSeeder.Abstractions;
 
 /// Marks, on this async flow, that a language version of existing content is being filled, so

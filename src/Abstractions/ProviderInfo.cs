@@ -1,3 +1,7 @@
+/*
+ * How the text and image providers describe themselves on the dashboard, and the interface a
+ * provider implements to give that description.
+ */
 namespace RenleTra.Optimizely.ContentSeeder.Abstractions;
 
 /// How a provider names itself on the dashboard.

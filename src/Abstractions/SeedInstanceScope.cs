@@ -1,3 +1,7 @@
+/*
+ * Carries, on the async flow, the rule set the item being generated was declared with, so the
+ * generation provider picks that set's generators.
+ */
 namespace RenleTra.Optimizely.ContentSeeder.Abstractions;
 
 /// The rule set the item being generated on this async flow was declared with; null for the default rules.

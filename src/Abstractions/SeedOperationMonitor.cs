@@ -12,15 +12,11 @@ public sealed record SeedOperationSnapshot(
     DateTime? CompletedUtc,
     string? Outcome);
 
-public sealed class SeedOperationMonitor(TimeProvider timeProvider)
+public sealed class SeedOperationMonitor
 {
     private readonly object _lock = new();
     private CancellationTokenSource? _cancellation;
     private SeedOperationSnapshot _current = new(null, null, null, false, null, null);
-
-    public SeedOperationMonitor() : this(TimeProvider.System)
-    {
-    }
 
     /// The running operation, or the last one, as it stands now.
     public SeedOperationSnapshot Current
@@ -46,7 +42,7 @@ public sealed class SeedOperationMonitor(TimeProvider timeProvider)
 
             _cancellation?.Dispose();
             _cancellation = new CancellationTokenSource();
-            _current = new SeedOperationSnapshot(name, userEmail ?? userName, timeProvider.GetUtcNow().UtcDateTime, true, null, null);
+            _current = new SeedOperationSnapshot(name, userEmail ?? userName, DateTime.UtcNow, true, null, null);
             return true;
         }
     }
@@ -77,7 +73,7 @@ public sealed class SeedOperationMonitor(TimeProvider timeProvider)
                 OperationCanceledException when _cancellation?.IsCancellationRequested == true => "Cancelled",
                 _ => "Failed: " + failure.Message,
             };
-            _current = _current with { IsRunning = false, CompletedUtc = timeProvider.GetUtcNow().UtcDateTime, Outcome = outcome };
+            _current = _current with { IsRunning = false, CompletedUtc = DateTime.UtcNow, Outcome = outcome };
         }
     }
 }

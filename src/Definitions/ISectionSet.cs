@@ -1,3 +1,7 @@
+/*
+ * The opaque handle to the sections a run seeded, passed from the section seeder to the page
+ * pass.
+ */
 namespace RenleTra.Optimizely.ContentSeeder.Definitions;
 
 /// The sections a run seeded, handed from the section seeder to the page pass; only the section

@@ -1,3 +1,7 @@
+/*
+ * The add-on's settings, bound from the "ContentSeeder" configuration section, with their
+ * defaults.
+ */
 namespace RenleTra.Optimizely.ContentSeeder.Options;
 
 /// Settings of the add-on, bound from the "ContentSeeder" configuration section.

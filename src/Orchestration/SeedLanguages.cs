@@ -1,3 +1,7 @@
+/*
+ * Works out the languages one run of a definition seeds: its master language, then the configured
+ * additional languages it does not opt out of.
+ */
 using RenleTra.Optimizely.ContentSeeder.Definitions;
 using RenleTra.Optimizely.ContentSeeder.Options;
 

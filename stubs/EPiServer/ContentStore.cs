@@ -15,13 +15,9 @@ public interface IContentLoader
     /// <summary>The master language version.</summary>
     T Get<T>(ContentReference contentLink) where T : IContentData;
 
-    T Get<T>(ContentReference contentLink, CultureInfo language) where T : IContentData;
-
     bool TryGet<T>(ContentReference contentLink, CultureInfo language, out T content) where T : IContentData;
 
     IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData;
-
-    IEnumerable<T> GetChildren<T>(ContentReference contentLink, CultureInfo language) where T : IContentData;
 }
 
 public interface IContentRepository : IContentLoader
@@ -39,7 +35,7 @@ public interface IContentRepository : IContentLoader
 
     ContentReference Move(ContentReference contentLink, ContentReference destination, AccessLevel requiredSourceAccess, AccessLevel requiredDestinationAccess);
 
-    /// <summary>Deletes the item and everything below it; unless forced, refuses while other content references them.</summary>
+    /// <summary>Deletes the item and everything below it.</summary>
     void Delete(ContentReference contentLink, bool forceDelete, AccessLevel access);
 }
 
@@ -60,9 +56,7 @@ internal sealed class ContentStore : IContentRepository
         AddSystemItem(new ContentFolder { Name = "For All Sites" }, ContentReference.RootPage);
     }
 
-    public T Get<T>(ContentReference contentLink) where T : IContentData => Load<T>(contentLink, null);
-
-    public T Get<T>(ContentReference contentLink, CultureInfo language) where T : IContentData => Load<T>(contentLink, language);
+    public T Get<T>(ContentReference contentLink) where T : IContentData => Load<T>(contentLink);
 
     public bool TryGet<T>(ContentReference contentLink, CultureInfo language, out T content) where T : IContentData
     {
@@ -74,10 +68,7 @@ internal sealed class ContentStore : IContentRepository
         }
     }
 
-    public IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData => Children<T>(contentLink, null);
-
-    public IEnumerable<T> GetChildren<T>(ContentReference contentLink, CultureInfo language) where T : IContentData =>
-        Children<T>(contentLink, language);
+    public IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData => Children<T>(contentLink);
 
     public T GetDefault<T>(ContentReference parentLink) where T : IContentData =>
         GetDefault<T>(parentLink, CultureInfo.InvariantCulture);
@@ -202,18 +193,7 @@ internal sealed class ContentStore : IContentRepository
         lock (_lock)
         {
             Movable(contentLink);
-            var deleted = Subtree(contentLink.ID);
-            if (!forceDelete)
-            {
-                var referrer = _entries.FirstOrDefault(e => !deleted.Contains(e.Key)
-                    && e.Value.Versions.Values.Any(v => References(v).Any(deleted.Contains)));
-                if (referrer.Value is not null)
-                {
-                    throw new InvalidOperationException($"Content {contentLink} is still referenced by content {referrer.Key}.");
-                }
-            }
-
-            foreach (var id in deleted)
+            foreach (var id in Subtree(contentLink.ID))
             {
                 _entries.Remove(id);
             }
@@ -228,23 +208,23 @@ internal sealed class ContentStore : IContentRepository
         }
     }
 
-    private T Load<T>(ContentReference contentLink, CultureInfo? language) where T : IContentData
+    private T Load<T>(ContentReference contentLink) where T : IContentData
     {
         lock (_lock)
         {
-            var found = Find(contentLink, language)
-                ?? throw new KeyNotFoundException($"Content {contentLink} was not found{(language is null ? "" : $" in '{language.Name}'")}.");
+            var found = Find(contentLink, null)
+                ?? throw new KeyNotFoundException($"Content {contentLink} was not found.");
             return found is T ? (T)(object)found.CreateWritableClone()
                 : throw new InvalidCastException($"Content {contentLink} is a {found.GetType().Name}, not a {typeof(T).Name}.");
         }
     }
 
-    private List<T> Children<T>(ContentReference contentLink, CultureInfo? language) where T : IContentData
+    private List<T> Children<T>(ContentReference contentLink) where T : IContentData
     {
         lock (_lock)
         {
             return _entries.Where(e => e.Value.Parent == contentLink)
-                .Select(e => Find(new ContentReference(e.Key), language))
+                .Select(e => Find(new ContentReference(e.Key), null))
                 .OfType<T>()
                 .Select(c => (T)(object)((ContentData)(object)c).CreateWritableClone())
                 .ToList();
@@ -300,25 +280,6 @@ internal sealed class ContentStore : IContentRepository
         content.ContentGuid = Guid.NewGuid();
         content.ContentLink = new ContentReference(++_lastId);
         _entries[_lastId] = new Entry(parent, string.Empty) { Versions = { [string.Empty] = content } };
-    }
-
-    /// <summary>The ids of content the item points at: its references, content areas and local blocks' ones.</summary>
-    private static IEnumerable<int> References(ContentData content)
-    {
-        foreach (var property in ContentData.ModelProperties(content.GetType()))
-        {
-            var ids = property.GetValue(content) switch
-            {
-                ContentReference reference => [reference.ID],
-                ContentArea area => area.Items.Select(i => i.ContentLink.ID),
-                ContentData block => References(block),
-                _ => Enumerable.Empty<int>(),
-            };
-            foreach (var id in ids)
-            {
-                yield return id;
-            }
-        }
     }
 
     private static void CopySharedValues(ContentData from, ContentData to)

@@ -1,4 +1,7 @@
-// The example host's own content types: the kinds of pages, blocks and media a site declares.
+/*
+ * Part of the example host: its own content types, the kinds of pages, blocks and media a site
+ * declares.
+ */
 using EPiServer.Core;
 using EPiServer.DataAnnotations;
 using EPiServer.Framework.DataAnnotations;

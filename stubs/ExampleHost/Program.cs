@@ -11,9 +11,9 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddCmsStandIn(typeof(StartPage).Assembly);
 builder.Services.Configure<ProtectedModuleOptions>(modules =>
     modules.Items.Add(new ModuleDetails { Name = "RenleTra.Optimizely.ContentSeeder" }));
-builder.Services.AddAuthentication(LocalAdminAuthentication.Scheme)
+builder.Services.AddAuthentication(LocalAdminAuthentication.SchemeName)
     .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, LocalAdminAuthentication>(
-        LocalAdminAuthentication.Scheme, null);
+        LocalAdminAuthentication.SchemeName, null);
 builder.Services.AddAuthorization(options =>
     options.AddPolicy("episerver:cmsadmin", policy => policy.RequireRole(LocalAdminAuthentication.AdminRole)));
 builder.Services.AddControllersWithViews();

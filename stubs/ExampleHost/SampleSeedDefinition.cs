@@ -1,3 +1,7 @@
+/*
+ * Part of the example host: its one seed definition, a small site built from the example host's
+ * own content types, to run the add-on against.
+ */
 using RenleTra.Optimizely.ContentSeeder.Definitions;
 using RenleTra.Optimizely.ContentSeeder.Options;
 using static RenleTra.Optimizely.ContentSeeder.Definitions.SeedFactory;

@@ -39,7 +39,7 @@ internal static class VideoUrls
                 return false;
             }
 
-            video = new VideoLink(id, "https://www.youtube.com/watch?v=" + id);
+            video = new VideoLink("https://www.youtube.com/watch?v=" + id);
             return true;
         }
 
@@ -52,7 +52,7 @@ internal static class VideoUrls
                 return false;
             }
 
-            video = new VideoLink(id, "https://vimeo.com/" + id);
+            video = new VideoLink("https://vimeo.com/" + id);
             return true;
         }
 
@@ -60,5 +60,5 @@ internal static class VideoUrls
     }
 }
 
-/// <summary>A recognised video: its id on its host and its canonical watch URL.</summary>
-internal readonly record struct VideoLink(string Id, string WatchUrl);
+/// <summary>A recognised video: its canonical watch URL.</summary>
+internal readonly record struct VideoLink(string WatchUrl);

@@ -20,7 +20,7 @@ public sealed class BuildingContext(ContentType contentType)
 {
     public ContentType ContentType { get; } = contentType;
 
-    /// <summary>Whether AddProperties gives the properties their initial values (local blocks created).</summary>
+    /// <summary>Whether AddProperties gives the properties their initial values (local blocks created); the stand-in always does.</summary>
     public bool SetPropertyValues { get; set; }
 }
 
@@ -44,11 +44,6 @@ internal sealed class ContentDataBuilder(IContentTypeRepository contentTypes) : 
     /// <summary>Creates each unset local block property, of a registered block type, recursively.</summary>
     public void AddProperties(IContentData content, BuildingContext context)
     {
-        if (!context.SetPropertyValues)
-        {
-            return;
-        }
-
         foreach (var property in ContentData.ModelProperties(content.GetType()))
         {
             if (typeof(BlockData).IsAssignableFrom(property.PropertyType) && property.GetValue(content) is null

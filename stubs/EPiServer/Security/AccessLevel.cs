@@ -6,11 +6,4 @@ namespace EPiServer.Security;
 public enum AccessLevel
 {
     NoAccess = 0,
-    Read = 1,
-    Create = 2,
-    Edit = 4,
-    Delete = 8,
-    Publish = 16,
-    Administer = 32,
-    FullAccess = Read | Create | Edit | Delete | Publish | Administer,
 }

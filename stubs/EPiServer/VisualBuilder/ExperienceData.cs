@@ -25,10 +25,7 @@ public class SectionData : BlockData
 
 public interface ICompositionMapper
 {
-    /// <summary>
-    /// A copy of the experience's layout, or null when it has none. With
-    /// <paramref name="includeSectionLayouts"/>, a section placed without rows shows its own layout.
-    /// </summary>
+    /// <summary>A copy of the experience's layout, or null when it has none.</summary>
     Composition? ToComposition(ExperienceData experience, bool includeSectionLayouts);
 
     /// <summary>Writes a copy of the composition onto the experience, replacing its layout.</summary>
@@ -50,25 +47,14 @@ internal sealed class CompositionMapper : ICompositionMapper
         var composition = new Composition { ExperienceData = experience };
         foreach (var node in experience.Layout)
         {
-            var copy = composition.Add(node.Copy());
-            if (includeSectionLayouts && copy is SectionNode { Nodes.Count: 0, SectionData.Layout: { } own } section)
-            {
-                own.ForEach(child => section.Add(child.Copy()));
-            }
+            composition.Add(node.Copy());
         }
 
         return composition;
     }
 
-    public void Populate(ExperienceData experience, Composition composition)
-    {
-        if (composition.ExperienceData is not null && !ReferenceEquals(composition.ExperienceData, experience))
-        {
-            throw new InvalidOperationException("The composition was built for another experience.");
-        }
-
+    public void Populate(ExperienceData experience, Composition composition) =>
         experience.Layout = composition.Nodes.Select(node => node.Copy()).ToList();
-    }
 
     public void PopulateSection(SectionData section, SectionNode node) =>
         section.Layout = node.Nodes.Select(child => child.Copy()).ToList();

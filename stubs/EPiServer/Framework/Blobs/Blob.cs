@@ -3,14 +3,12 @@ namespace EPiServer.Framework.Blobs;
 
 public interface IBlobFactory
 {
-    /// <summary>A new, empty blob in <paramref name="container"/> whose id ends with <paramref name="extension"/>.</summary>
+    /// <summary>A new, empty blob in <paramref name="container"/> for a file ending in <paramref name="extension"/>.</summary>
     Blob CreateBlob(Uri container, string extension);
 }
 
-public abstract class Blob(Uri id)
+public abstract class Blob
 {
-    public Uri ID { get; } = id;
-
     public abstract Stream OpenRead();
 
     /// <summary>Replaces the blob's bytes with what is written once the stream is disposed.</summary>
@@ -27,10 +25,9 @@ public abstract class Blob(Uri id)
 
 internal sealed class MemoryBlobFactory : IBlobFactory
 {
-    public Blob CreateBlob(Uri container, string extension) =>
-        new MemoryBlob(new Uri($"{container.ToString().TrimEnd('/')}/{Guid.NewGuid():N}{extension}"));
+    public Blob CreateBlob(Uri container, string extension) => new MemoryBlob();
 
-    private sealed class MemoryBlob(Uri id) : Blob(id)
+    private sealed class MemoryBlob : Blob
     {
         private byte[] _bytes = [];
 
