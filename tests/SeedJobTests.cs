@@ -1,18 +1,24 @@
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
 using EPiServer;
 using Bogus;
 using EPiServer.Core;
+using EPiServer.DataAccess;
+using EPiServer.Security;
 using EPiServer.VisualBuilder;
 using EPiServer.VisualBuilder.Compositions;
 using ExampleHost;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using RenleTra.MicroMediator.Abstractions;
 using RenleTra.Optimizely.ContentSeeder.Abstractions;
 using RenleTra.Optimizely.ContentSeeder.Application;
 using RenleTra.Optimizely.ContentSeeder.Extensions;
+using RenleTra.Optimizely.ContentSeeder.Orchestration;
 
 namespace RenleTra.Optimizely.ContentSeeder.Tests;
 
@@ -122,6 +128,38 @@ public sealed class SeedJobTests : IAsyncLifetime
 
         // The branch's inline elements are written for its own language, not copied from the master.
         Assert.NotEqual(teaserHeadings[0], teaserHeadings[1]);
+    }
+
+    [Fact]
+    public async Task AnInlineElementAtTheRootTakesTheRuleSetOfItsOwnSlot()
+    {
+        await SendAsync(new SeedCommand("sample"));
+        var start = Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage));
+        var master = Assert.Single(Loader.GetChildren<LandingPage>(start.ContentLink)).CreateWritableClone();
+        var mapper = _host.Services.GetRequiredService<ICompositionMapper>();
+        var layout = mapper.ToComposition(master, includeSectionLayouts: false)!;
+        layout.AddComponent(new TeaserBlock());
+        mapper.Populate(master, layout);
+        _host.Services.GetRequiredService<IContentRepository>().Save(master, SaveAction.Publish, AccessLevel.NoAccess);
+        var provider = new RuleSetRecorder();
+        var translator = new CompositionTranslator(Loader, provider, mapper, new GenerationRunner(provider, new()), NullLogger.Instance);
+
+        await translator.CopyCompositionToBranchAsync(new LandingPage(), master.ContentLink, "en", "sv", default,
+            [new(null, ["teaser", "cta"]), null!, new(null, ["editor"])]);
+
+        Assert.Equal("editor", Assert.Single(provider.RuleSets, r => r.Type == typeof(TeaserBlock) && r.RuleSet != "teaser").RuleSet);
+    }
+
+    private sealed class RuleSetRecorder : IContentGenerationProvider
+    {
+        public ConcurrentBag<(Type Type, string? RuleSet)> RuleSets { get; } = [];
+
+        public Task PopulateAsync(object content, IReadOnlyList<PropertyInfo> properties, string language, Type contentType,
+            IReadOnlyDictionary<string, (int Width, int Height)>? imageSizes, CancellationToken ct = default)
+        {
+            RuleSets.Add((contentType, SeedInstanceScope.Current));
+            return Task.CompletedTask;
+        }
     }
 
     [Fact]

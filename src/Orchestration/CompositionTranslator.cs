@@ -299,8 +299,8 @@ internal sealed class CompositionTranslator(
                     if (parent is Composition)
                     {
                         // The slot is used up so later root sections stay aligned with the plan,
-                        // but its value is discarded and the current section is not changed.
-                        cursor.NextSlot();
+                        // and the element reads its rule set from that slot.
+                        cursor.StartSection(cursor.NextSlot());
                     }
 
                     copy = await CloneComponentAsync(component, parent, masterLanguage, language, translations,
@@ -443,8 +443,8 @@ internal sealed class CompositionTranslator(
         /// </summary>
         private int _slot;
         /// <summary>
-        /// The slot opened by the latest root section, or null when none has been opened or the
-        /// plan ran out.
+        /// The slot opened by the latest root section or element, or null when none has been opened
+        /// or the plan ran out.
         /// </summary>
         private SectionInstancePlan? _section;
         /// <summary>

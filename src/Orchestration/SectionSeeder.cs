@@ -573,16 +573,23 @@ internal sealed class SectionSeeder : ISectionSeeder
 
         // The inline block is created in the global blocks folder from the temporary blueprint,
         // without access checks.
-        var element2 = await _blueprintContentFactory.CreateInlineBlockAsync(
-            elementBlueprint.ID, ContentReference.GlobalBlockFolder,
-            new CreateBlueprintInlineBlockOptions
-            {
-                RequiredBlueprintAccess = AccessLevel.NoAccess,
-                RequiredDestinationAccess = AccessLevel.NoAccess
-            }, ct).ConfigureAwait(false);
-        // The temporary blueprint is deleted once the inline block exists, so element blueprints
-        // are never tracked.
-        await _blueprintRepository.DeleteAsync(elementBlueprint.ID, new DeleteBlueprintOptions { RequiredAccess = AccessLevel.NoAccess }, ct).ConfigureAwait(false);
+        BlockData element2;
+        try
+        {
+            element2 = await _blueprintContentFactory.CreateInlineBlockAsync(
+                elementBlueprint.ID, ContentReference.GlobalBlockFolder,
+                new CreateBlueprintInlineBlockOptions
+                {
+                    RequiredBlueprintAccess = AccessLevel.NoAccess,
+                    RequiredDestinationAccess = AccessLevel.NoAccess
+                }, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            // The temporary blueprint is deleted once the inline block exists or its creation
+            // fails, even on cancellation, so element blueprints are never tracked or left behind.
+            await _blueprintRepository.DeleteAsync(elementBlueprint.ID, new DeleteBlueprintOptions { RequiredAccess = AccessLevel.NoAccess }, CancellationToken.None).ConfigureAwait(false);
+        }
         // Storing the block on the job lets later clones of this job copy it.
         return job.Element = element2;
     }

@@ -194,6 +194,7 @@ public sealed class VideoProvider(
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
+            _handles.TryRemove(handle, out _);
             throw;
         }
         catch (Exception ex)
@@ -237,6 +238,8 @@ public sealed class VideoProvider(
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
+            // The cancelled read is not kept, so a later caller reads the feed afresh.
+            _feeds.TryRemove(feedUrl, out _);
             throw;
         }
         catch (Exception ex)
@@ -420,6 +423,7 @@ public sealed class VideoProvider(
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
+            _samples.TryRemove(url, out _);
             throw;
         }
         catch (Exception ex)
