@@ -30,33 +30,33 @@ public static class SeedTreeFingerprint
 	public static string Compute(SeedTree tree, string masterLanguage, IReadOnlyList<string> languages)
 	{
 		ArgumentNullException.ThrowIfNull(tree);
-		var agg = new StringBuilder();
+		var sb = new StringBuilder();
 		// A constant prefix; changing it changes every fingerprint, so it can mark a change in the
 		// text layout itself.
-		agg.Append("v1\n");
+		sb.Append("v1\n");
 		// Null languages count as empty. The list keeps its given order, so the same languages in
 		// another order give a different fingerprint.
-		agg.Append("L|").Append(masterLanguage).Append('|')
+		sb.Append("L|").Append(masterLanguage).Append('|')
 			.AppendJoin(',', languages ?? []).Append('\n');
 		
 		foreach (var block in tree.Blocks)
 		{
-			agg.Append("B|").Append(block.Id).Append('|').Append(TypeName(block.Type)).Append('|')
+			sb.Append("B|").Append(block.Id).Append('|').Append(TypeName(block.Type)).Append('|')
 				.Append(Images(block.ImageSizes, block.ImageProviders)).Append(Videos(block.Videos))
 				.Append(Instance(block.Instance)).Append('\n');
 		}
 
 		// Page-level sections (IPageLayout)
-		AppendSections(agg, tree);
+		AppendSections(sb, tree);
 		
 		foreach (var node in tree.Nodes)
 		{
-			AppendNode(agg, node, 0);
+			AppendNode(sb, node, 0);
 		}
 		
 		// ToHexString yields 64 uppercase characters for the 32-byte hash; lowering them matches
 		// the documented lowercase digest.
-		return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(agg.ToString()))).ToLowerInvariant();
+		return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sb.ToString()))).ToLowerInvariant();
 	}
 	private static void AppendRowSource(StringBuilder sb, ISectionRowSource source)
 	{
@@ -84,14 +84,14 @@ public static class SeedTreeFingerprint
 	/// </summary>
 	private static void AppendSlots(StringBuilder sb, SeedNode node, string indent)
 	{
-		foreach (var asg in SectionAccess.SectionsOf(node))
+		foreach (var slot in SectionAccess.SectionsOf(node))
 		{
 			// P = section Placement on a ISectionPage property; sectionized
 			// content no longer writes R-ref rows for those properties, so
 			// the slot wiring needs its own fingerprint component.
-			sb.Append(indent).Append(" P|").Append(asg.SectionId).Append('|')
-				.Append(asg.Name).Append('|')
-				.Append(Styles(asg.DisplayTemplateKey, asg.DisplaySettings)).Append('\n');
+			sb.Append(indent).Append(" P|").Append(slot.SectionId).Append('|')
+				.Append(slot.Name).Append('|')
+				.Append(Styles(slot.DisplayTemplateKey, slot.DisplaySettings)).Append('\n');
 		}
 	}
 
@@ -188,28 +188,28 @@ public static class SeedTreeFingerprint
 
 	private sealed class RowSourceWriter : ISectionRowSourceVisitor
 	{
-		private readonly StringBuilder agg;
+		private readonly StringBuilder _sb;
 
 		public RowSourceWriter(StringBuilder sb)
 		{
-			agg = sb;
+			_sb = sb;
 		}
 
 		public void Visit(RowDefinition row)
 		{
 			// Columns get two leading spaces and elements three, so the nesting of a row stays
 			// visible in the text.
-			agg.Append(" R|").Append(row.Name).Append('|')
+			_sb.Append(" R|").Append(row.Name).Append('|')
 				.Append(Styles(row.DisplayTemplateKey, row.DisplaySettings)).Append('\n');
 
 			foreach (var col in row.Columns)
 			{
-				agg.Append("  C|").Append(col.Name).Append('|')
+				_sb.Append("  C|").Append(col.Name).Append('|')
 					.Append(Styles(col.DisplayTemplateKey, col.DisplaySettings)).Append('\n');
 
 				foreach (var el in col.Elements)
 				{
-					agg.Append("   E|").Append(TypeName(el.Type)).Append('|').Append(el.Name).Append('|')
+					_sb.Append("   E|").Append(TypeName(el.Type)).Append('|').Append(el.Name).Append('|')
 						.Append(Images(el.ImageSizes, el.ImageProviders)).Append('|')
 						.Append(Styles(el.DisplayTemplateKey, el.DisplaySettings)).Append(Videos(el.Videos))
 						.Append(Instance(el.Instance)).Append('\n');
@@ -221,7 +221,7 @@ public static class SeedTreeFingerprint
 		{
 			// Columns are written as "min-max", e.g. 2 and 4 give "2-4"; "|reuse" appears only
 			// when ReuseContent is true.
-			agg.Append(" X|").Append(TypeName(repeating.Type)).Append('|').Append(repeating.Name).Append('|')
+			_sb.Append(" X|").Append(TypeName(repeating.Type)).Append('|').Append(repeating.Name).Append('|')
 				.Append(repeating.MinColumns.ToString(CultureInfo.InvariantCulture)).Append('-')
 				.Append(repeating.MaxColumns.ToString(CultureInfo.InvariantCulture)).Append('|')
 				.Append(Images(repeating.ImageSizes, repeating.ImageProviders)).Append('|')

@@ -29,7 +29,7 @@ internal sealed class BlockSeeder
     private readonly SaveActions _saves;
     private readonly VideoApplier _videos;
     private readonly LanguageTranslator _translator;
-    private readonly Providers.Media.SeededFolders _folders;
+    private readonly SeededFolders _folders;
     private readonly ContentSeederOptions _options;
     private readonly ILogger _logger;
 
@@ -41,7 +41,7 @@ internal sealed class BlockSeeder
         SaveActions saves,
         VideoApplier videos,
         LanguageTranslator translator,
-        Providers.Media.SeededFolders folders,
+        SeededFolders folders,
         ContentSeederOptions options,
         ILogger logger)
     {
@@ -74,7 +74,7 @@ internal sealed class BlockSeeder
 
         // The block type is only known at runtime, so the generic repository method is closed over
         // it through reflection before it is invoked.
-        var createLanguageBranchMethod = ContentRepositoryMethods._createLanguageBranch.MakeGenericMethod(blockDef.Type);
+        var createLanguageBranchMethod = ContentRepositoryMethods.CreateLanguageBranch.MakeGenericMethod(blockDef.Type);
         var branch = (BlockData)createLanguageBranchMethod.Invoke(_contentRepository, [masterRef, Cultures.Resolve(language, _logger)])!;
         if (branch is not IContent branchContent)
         {
@@ -140,7 +140,7 @@ internal sealed class BlockSeeder
         // same OwnerPath call.
         var blockFolder = _folders.GetOrCreate(ContentReference.GlobalBlockFolder, SeededFolders.OwnerPath(_options.SeededBlocksFolder, seedDefinitionId));
 
-        var getDefaultOneParamMethod = ContentRepositoryMethods._getDefaultOneParam.MakeGenericMethod(blockDef.Type);
+        var getDefaultOneParamMethod = ContentRepositoryMethods.GetDefaultOneParam.MakeGenericMethod(blockDef.Type);
         // GetDefault with the folder as parent gives an unsaved instance that will be saved under
         // that folder.
         var block = (BlockData)getDefaultOneParamMethod.Invoke(_contentRepository, [blockFolder])!;
@@ -192,7 +192,7 @@ internal sealed class BlockSeeder
         await _seedTracker.InsertAsync(trackRecord, ct).ConfigureAwait(false);
 
         _logger.LogDebug("About to Save block {BlockId}: ContentTypeID={ContentTypeId}, ParentLink={ParentLink}, BlockFolder={BlockFolder}, ContentTypeName={ContentTypeName}.",
-            blockDef.Id, blockContent.ContentTypeID, ((IContent)blockContent).ParentLink, blockFolder, contentType.Name);
+            blockDef.Id, blockContent.ContentTypeID, blockContent.ParentLink, blockFolder, contentType.Name);
         var savedRef = _contentRepository.Save(blockContent, _saves.ActionFor(blockContent, ContentProperties.GetContentProperties(blockDef.Type), $"Block {blockDef.Id}"), AccessLevel.NoAccess);
         // The in-memory record is updated as well; the stored record gets the ID through
         // MarkCompleteAsync.

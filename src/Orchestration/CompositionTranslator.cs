@@ -282,7 +282,7 @@ internal sealed class CompositionTranslator(
                 // falls through to the default case and is skipped. Taking a slot and starting a
                 // section also resets the element count, and once the plan runs out the section
                 // gets a null slot and therefore the default rules.
-                case SectionNode { SectionData: var sectionData } section when parent is Composition compositionRoot:
+                case SectionNode section when parent is Composition compositionRoot:
                 {
                     // A section joins the tree only at the root.
                     cursor.StartSection(cursor.NextSlot());

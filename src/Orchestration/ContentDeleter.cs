@@ -26,7 +26,7 @@ internal sealed class ContentDeleter
     private readonly ISeedTracker _seedTracker;
     private readonly IImageContentFactory _imageContentFactory;
     private readonly IEnumerable<ISeedDefinition> _seedDefinitions;
-    private readonly Providers.Media.SeededFolders _folders;
+    private readonly SeededFolders _folders;
     private readonly ContentSeederOptions _options;
     private readonly ILogger _logger;
 
@@ -37,7 +37,7 @@ internal sealed class ContentDeleter
         ISeedTracker seedTracker,
         IImageContentFactory imageContentFactory,
         IEnumerable<ISeedDefinition> seedDefinitions,
-        Providers.Media.SeededFolders folders,
+        SeededFolders folders,
         ContentSeederOptions options,
         ILogger logger)
     {
@@ -165,8 +165,7 @@ internal sealed class ContentDeleter
     {
         try
         {
-            var contentRef = new ContentReference(contentId);
-            _contentRepository.Delete(contentRef, true, AccessLevel.NoAccess);
+            _contentRepository.Delete(new ContentReference(contentId), true, AccessLevel.NoAccess);
         }
         catch (Exception ex)
         {

@@ -17,13 +17,13 @@ internal static class ContentRepositoryMethods
     /// <c>GetDefault&lt;T&gt;</c> and <c>CreateLanguageBranch&lt;T&gt;</c> overloads are picked by a
     /// <c>CultureInfo</c> second parameter.
     /// </summary>
-    internal static readonly MethodInfo _getDefaultOneParam = typeof(IContentRepository)
+    internal static readonly MethodInfo GetDefaultOneParam = typeof(IContentRepository)
         .GetMethods()
         .First(m => m.Name == "GetDefault"
                     && m.IsGenericMethodDefinition
                     && m.GetParameters() is { Length: 1 });
 
-    internal static readonly MethodInfo _getDefaultTwoParam = typeof(IContentRepository)
+    internal static readonly MethodInfo GetDefaultTwoParam = typeof(IContentRepository)
         .GetMethods()
         .First(m =>
         {
@@ -37,7 +37,7 @@ internal static class ContentRepositoryMethods
             return parms is { Length: 2 } && parms[1].ParameterType == typeof(System.Globalization.CultureInfo);
         });
 
-    internal static readonly MethodInfo _createLanguageBranch = typeof(IContentRepository)
+    internal static readonly MethodInfo CreateLanguageBranch = typeof(IContentRepository)
         .GetMethods()
         .First(m =>
         {

@@ -63,12 +63,12 @@ public sealed class EditorContentGuard
         // Nested seeded pages are both loop roots and reached by recursion, so editor pages under
         // them are collected twice: for seeded A with seeded child B holding editor page E, A's
         // walk and B's walk each add E with parent B, and DistinctBy keeps the first.
-        var everything = pages.DistinctBy(p => p.ContentId).ToList();
+        var editorPages = pages.DistinctBy(p => p.ContentId).ToList();
 
         var targets = new List<MoveTarget>();
         CollectTargets(ContentReference.RootPage, protectedPageIds, targets);
 
-        return new EditorContentReport(everything, targets);
+        return new EditorContentReport(editorPages, targets);
     }
 
     /// <summary>Moves each page to be a child of <paramref name="targetId"/>, together with the pages

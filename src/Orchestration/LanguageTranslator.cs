@@ -70,7 +70,7 @@ internal sealed class LanguageTranslator
             await translationProvider
                 .TranslateAsync(master, branch, props, masterLanguage, language, contentType, ct)
                 .ConfigureAwait(false);
-            VideoApplier.CopyVideoTitles(master, branch, videos);
+            VideoApplier.CopyVideos(master, branch, videos);
             return;
         }
         // Only this path uses imageSizes and imageProviders; the translation path ignores them.
@@ -87,7 +87,7 @@ internal sealed class LanguageTranslator
         {
             // Reached only when videos exist and the master loaded, so a branch without videos
             // never triggers this second load.
-            VideoApplier.CopyVideoTitles(seededMaster, branch, videos);
+            VideoApplier.CopyVideos(seededMaster, branch, videos);
         }
     }
 
@@ -116,25 +116,25 @@ internal sealed class LanguageTranslator
             {
                 continue;
             }
-            var masterValue = property.GetValue(clone);
-            var intended = property.GetValue(branch);
+            var configuredValue = property.GetValue(clone);
+            var branchValue = property.GetValue(branch);
             // Rich text is compared by its string form, so equal markup held in different
             // XhtmlString instances is left alone; other values use Equals, so if the hook set a
             // string property to "Hi" over "Hello", the clone's value is copied, while identical
             // values are not.
-            var differs = masterValue is XhtmlString x
-                ? !string.Equals(x.ToString(), (intended as XhtmlString)?.ToString(), StringComparison.Ordinal)
-                : !Equals(masterValue, intended);
+            var differs = configuredValue is XhtmlString x
+                ? !string.Equals(x.ToString(), (branchValue as XhtmlString)?.ToString(), StringComparison.Ordinal)
+                : !Equals(configuredValue, branchValue);
             if (differs)
             {
-                property.SetValue(branch, masterValue);
+                property.SetValue(branch, configuredValue);
             }
         }
-        if (clone is IContent masterContent
+        if (clone is IContent configuredContent
             && branch is IContent branchContent
-            && !string.Equals(masterContent.Name, branchContent.Name, StringComparison.Ordinal))
+            && !string.Equals(configuredContent.Name, branchContent.Name, StringComparison.Ordinal))
         {
-            branchContent.Name = masterContent.Name;
+            branchContent.Name = configuredContent.Name;
         }
     }
 }

@@ -16,13 +16,13 @@ namespace RenleTra.Optimizely.ContentSeeder.Orchestration;
 internal sealed class PageLinks
 {
     private readonly HashSet<string> _blockIds;
-    private readonly Dictionary<string, ContentReference> _keys;
+    private readonly Dictionary<string, ContentReference> _pagesByKey;
     private readonly List<(SeedNode Node, ContentReference Page)> _pending;
 
     public PageLinks(IEnumerable<string> blockIds)
     {
         _blockIds = new HashSet<string>(blockIds, StringComparer.Ordinal);
-        _keys = new Dictionary<string, ContentReference>(StringComparer.Ordinal);
+        _pagesByKey = new Dictionary<string, ContentReference>(StringComparer.Ordinal);
         _pending = new List<(SeedNode, ContentReference)>();
     }
 
@@ -38,7 +38,7 @@ internal sealed class PageLinks
         {
             // A repeated key overwrites the earlier page; a node without a key is not registered
             // but can still be queued.
-            _keys[key] = page;
+            _pagesByKey[key] = page;
         }
         if (node.References.Count > 0
             || node.ContentAreaAssignments.Any(NamesPage))
@@ -59,6 +59,6 @@ internal sealed class PageLinks
     /// <summary>The published page registered under <paramref name="key"/>, if the tree published it.</summary>
     internal bool TryGetPage(string key, out ContentReference page)
     {
-        return _keys.TryGetValue(key, out page);
+        return _pagesByKey.TryGetValue(key, out page);
     }
 }

@@ -36,7 +36,7 @@ internal sealed class PageSeeder
 	private readonly IContentLoader _loader;
 	private readonly IContentTypeRepository _contentTypeRepository;
 	private readonly ISeedTracker _tracker;
-	private readonly IContentGenerationProvider _content;
+	private readonly IContentGenerationProvider _contentGenerationProvider;
 	private readonly SaveActions _saves;
 	private readonly VideoApplier _videos;
 	private readonly LanguageTranslator _translator;
@@ -59,7 +59,7 @@ internal sealed class PageSeeder
 		_loader = contentLoader;
 		_contentTypeRepository = contentTypeRepository;
 		_tracker = seedTracker;
-		_content = contentGenerationProvider;
+		_contentGenerationProvider = contentGenerationProvider;
 		_saves = saves;
 		_videos = videos;
 		_translator = translator;
@@ -162,7 +162,7 @@ internal sealed class PageSeeder
 			}
 		}
 
-		(ContentReference target, bool names) Resolve(SeedNode node, string propertyName, string key)
+		(ContentReference target, bool isPage) Resolve(SeedNode node, string propertyName, string key)
 		{
 			// Page keys are checked before block IDs, so a key used by both resolves to the page.
 			// The flag is true only for page targets, which ToPropertyValue needs to allow a
@@ -215,9 +215,9 @@ internal sealed class PageSeeder
 		SeedNode node,
 		ContentReference pageRef,
 		string language,
-		IReadOnlyList<(ContentReferenceAssignment reference, PropertyInfo property, (ContentReference target, bool names) target)> targets,
+		IReadOnlyList<(ContentReferenceAssignment reference, PropertyInfo property, (ContentReference target, bool isPage) target)> targets,
 		IReadOnlyList<ContentAreaAssignment> areas,
-		Func<SeedNode, string, string, (ContentReference target, bool names)> resolve)
+		Func<SeedNode, string, string, (ContentReference target, bool isPage)> resolve)
 	{
 		// A language version that cannot be loaded is logged and skipped, not treated as an error,
 		// so the other pages still get their references.
@@ -323,14 +323,14 @@ internal sealed class PageSeeder
 		SeedNode node,
 		ContentReferenceAssignment reference,
 		PropertyInfo property,
-		(ContentReference target, bool names) resolved)
+		(ContentReference target, bool isPage) resolved)
 	{
 		if (property.PropertyType.IsAssignableFrom(typeof(ContentReference)))
 		{
 			return resolved.target.ToReferenceWithoutVersion();
 		}
 
-		if (property.PropertyType.IsAssignableFrom(typeof(PageReference)) && resolved.names)
+		if (property.PropertyType.IsAssignableFrom(typeof(PageReference)) && resolved.isPage)
 		{
 			return new PageReference(resolved.target.ID);
 		}
@@ -375,11 +375,11 @@ internal sealed class PageSeeder
 
 		// The page type is known only at run time, so a cached generic method is closed over
 		// node.Type and invoked to get a default page under the parent in the resolved culture.
-		var page = (PageData)ContentRepositoryMethods._getDefaultTwoParam.MakeGenericMethod(node.Type).Invoke(_repo, [parent, Cultures.Resolve(language, _logger)])!;
+		var page = (PageData)ContentRepositoryMethods.GetDefaultTwoParam.MakeGenericMethod(node.Type).Invoke(_repo, [parent, Cultures.Resolve(language, _logger)])!;
 
 		var contentProperties = ContentProperties.GetContentProperties(node.Type).ToList();
 
-		await _content.PopulateWithImageProvidersAsync(page, contentProperties, language, node.Type, node.ImageSizes, node.ImageProviders, ct).ConfigureAwait(false);
+		await _contentGenerationProvider.PopulateWithImageProvidersAsync(page, contentProperties, language, node.Type, node.ImageSizes, node.ImageProviders, ct).ConfigureAwait(false);
 		await _videos.ApplyVideosAsync(page, node.Videos, ct).ConfigureAwait(false);
 
 		// Runs after generated content and videos, so Configure can override them for this
@@ -425,7 +425,7 @@ internal sealed class PageSeeder
 			// Reloads the version just saved, because a writable clone is needed to change it
 			// again.
 			var saved = _loader.Get<PageData>(savedRef);
-			var areaPages = (PageData)(saved.CreateWritableClone() ?? throw new InvalidOperationException($"Failed to get writable clone of page {savedRef}."));
+			var writablePage = saved.CreateWritableClone() ?? throw new InvalidOperationException($"Failed to get writable clone of page {savedRef}.");
 			foreach (var area in areas)
 			{
 				var contentArea = new ContentArea();
@@ -439,11 +439,11 @@ internal sealed class PageSeeder
 				}
 				// The property is looked up on the page's runtime type. A name that is not found
 				// leaves that area unset.
-				var adp = areaPages.GetType().GetProperty(area.PropertyName, BindingFlags.Public | BindingFlags.Instance);
-				adp?.SetValue(areaPages, contentArea);
+				var areaProperty = writablePage.GetType().GetProperty(area.PropertyName, BindingFlags.Public | BindingFlags.Instance);
+				areaProperty?.SetValue(writablePage, contentArea);
 			}
 			// Reuses the save action chosen for the first save of this page.
-			_repo.Save(areaPages, action, AccessLevel.NoAccess);
+			_repo.Save(writablePage, action, AccessLevel.NoAccess);
 		}
 
 		await _sections.PlaceSectionsAsync(node, savedRef, blockRefs, sectionSet, language, action, ct).ConfigureAwait(false);
@@ -495,11 +495,9 @@ internal sealed class PageSeeder
 
 		// Like GetDefault above, CreateLanguageBranch is closed over the runtime page type. The
 		// branch is built from masterRef in the target culture.
-		var cultured = ContentRepositoryMethods._createLanguageBranch
+		var branch = (PageData)ContentRepositoryMethods.CreateLanguageBranch
 			.MakeGenericMethod(node.Type)
 			.Invoke(_repo, [masterRef, Cultures.Resolve(language, _logger)])!;
-
-		var branch = (PageData)cultured;
 
 		var localPropertyNames = ContentProperties.GetLanguageVersionProperties(node.Type);
 

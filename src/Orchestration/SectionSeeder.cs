@@ -23,7 +23,6 @@ using Microsoft.Extensions.Logging;
 using RenleTra.Optimizely.ContentSeeder.Abstractions;
 using RenleTra.Optimizely.ContentSeeder.Definitions;
 using RenleTra.Optimizely.ContentSeeder.Options;
-using VbComposition = EPiServer.VisualBuilder.Compositions.Composition;
 
 namespace RenleTra.Optimizely.ContentSeeder.Orchestration;
 
@@ -180,7 +179,7 @@ internal sealed class SectionSeeder : ISectionSeeder
 
         // The composition starts empty, so the only sections it will contain are the slots added
         // below, in slot order.
-        var composition = new VbComposition { ExperienceData = writableExperience };
+        var composition = new Composition { ExperienceData = writableExperience };
 
         foreach (var slot in slots)
         {
@@ -325,7 +324,7 @@ internal sealed class SectionSeeder : ISectionSeeder
         // The cached generic method from ContentRepositoryMethods is closed over the section's
         // runtime type and called with the global block folder, because that type is only known at
         // run time.
-        var section = (IContentData)ContentRepositoryMethods._getDefaultOneParam
+        var section = (IContentData)ContentRepositoryMethods.GetDefaultOneParam
             .MakeGenericMethod(sectionDef.Type)
             .Invoke(_contentRepository, [ContentReference.GlobalBlockFolder])!;
 
@@ -503,7 +502,7 @@ internal sealed class SectionSeeder : ISectionSeeder
 
         // The same reflective factory call is used as for sections, closed over the element's type
         // and given the global block folder.
-        var source = (IContentData)ContentRepositoryMethods._getDefaultOneParam
+        var source = (IContentData)ContentRepositoryMethods.GetDefaultOneParam
             .MakeGenericMethod(elementType)
             .Invoke(_contentRepository, [ContentReference.GlobalBlockFolder])!;
 
@@ -549,14 +548,14 @@ internal sealed class SectionSeeder : ISectionSeeder
     {
         // Each clone gets a separate writable copy, so a configure call on one clone does not
         // change the first instance's element.
-        static BlockData CloneOf(ElementJob owner) => owner.Element!.CreateWritableClone();
+        static BlockData CloneElement(ElementJob owner) => owner.Element!.CreateWritableClone();
 
         // If the first job's Element is still unset, execution falls through and materialises the
         // shared Source as a separate block.
         if (job.CloneOf is { Element: not null } owner)
         {
             // Reused instances get a writable clone of the first instance's element.
-            var element = CloneOf(owner);
+            var element = CloneElement(owner);
             // The hook runs again on the clone with the clone's own index, so reused content can
             // still vary by position.
             job.Configure?.Invoke(element, job.ConfigureIndex);
@@ -573,10 +572,10 @@ internal sealed class SectionSeeder : ISectionSeeder
 
         // The inline block is created in the global blocks folder from the temporary blueprint,
         // without access checks.
-        BlockData element2;
+        BlockData inlineBlock;
         try
         {
-            element2 = await _blueprintContentFactory.CreateInlineBlockAsync(
+            inlineBlock = await _blueprintContentFactory.CreateInlineBlockAsync(
                 elementBlueprint.ID, ContentReference.GlobalBlockFolder,
                 new CreateBlueprintInlineBlockOptions
                 {
@@ -591,7 +590,7 @@ internal sealed class SectionSeeder : ISectionSeeder
             await _blueprintRepository.DeleteAsync(elementBlueprint.ID, new DeleteBlueprintOptions { RequiredAccess = AccessLevel.NoAccess }, CancellationToken.None).ConfigureAwait(false);
         }
         // Storing the block on the job lets later clones of this job copy it.
-        return job.Element = element2;
+        return job.Element = inlineBlock;
     }
 
     /// <summary>

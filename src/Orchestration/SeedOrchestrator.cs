@@ -277,17 +277,17 @@ internal sealed class SeedOrchestrator : ISeedOrchestrator
 
         // Blocks and shared-section instances both fill the slots a page's nodes reference by definition
         // id; they differ only in content type and where they're recorded (Block vs SectionInstance).
-        var blockItems = tree.Blocks.Select(block => (block, blockType: "Block"))
-            .Concat(_sections.SharedSectionBlocks(tree).Select(block => (block, blockType: "SectionInstance")));
+        var blockItems = tree.Blocks.Select(block => (block, trackingContentType: "Block"))
+            .Concat(_sections.SharedSectionBlocks(tree).Select(block => (block, trackingContentType: "SectionInstance")));
         // Blocks come before pages because pages are seeded with blockRefs as input.
-        foreach (var (blockDef, blockType) in blockItems)
+        foreach (var (blockDef, trackingContentType) in blockItems)
         {
             ct.ThrowIfCancellationRequested();
 
             // A complete master-language record for this definition id and type means it was seeded
             // in an earlier run: reuse it rather than creating a duplicate.
             var existingMasterRecord = existingRecords
-                .Where(r => r.BlockDefinitionId == blockDef.Id && r.Language == masterLanguage && r.ContentType == blockType)
+                .Where(r => r.BlockDefinitionId == blockDef.Id && r.Language == masterLanguage && r.ContentType == trackingContentType)
                 .OrderByDescending(r => !r.IsPartial)
                 .FirstOrDefault();
 
@@ -307,7 +307,7 @@ internal sealed class SeedOrchestrator : ISeedOrchestrator
             }
             else
             {
-                blockRef = await Blocks.CreateBlockAsync(blockDef, definition.Id, masterLanguage, seedRunId, ct, blockType).ConfigureAwait(false);
+                blockRef = await Blocks.CreateBlockAsync(blockDef, definition.Id, masterLanguage, seedRunId, ct, trackingContentType).ConfigureAwait(false);
                 blockRefs[blockDef.Id] = blockRef;
             }
 
@@ -320,7 +320,7 @@ internal sealed class SeedOrchestrator : ISeedOrchestrator
                 // FirstOrDefault takes the first matching record, without preferring complete ones
                 // as the master lookup does.
                 var existingBranchRecord = existingRecords
-                    .FirstOrDefault(r => r.BlockDefinitionId == blockDef.Id && r.Language == lang && r.ContentType == blockType);
+                    .FirstOrDefault(r => r.BlockDefinitionId == blockDef.Id && r.Language == lang && r.ContentType == trackingContentType);
 
                 if (existingBranchRecord is { IsPartial: false })
                 {
@@ -330,7 +330,7 @@ internal sealed class SeedOrchestrator : ISeedOrchestrator
 
                 // A partial branch record does not stop this call, so an interrupted branch is
                 // attempted again.
-                await Blocks.CreateBlockLanguageBranchAsync(blockDef, blockRef, definition.Id, masterLanguage, lang, seedRunId, ct, blockType).ConfigureAwait(false);
+                await Blocks.CreateBlockLanguageBranchAsync(blockDef, blockRef, definition.Id, masterLanguage, lang, seedRunId, ct, trackingContentType).ConfigureAwait(false);
             }
         }
 

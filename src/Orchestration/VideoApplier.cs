@@ -71,7 +71,7 @@ internal sealed class VideoApplier(IVideoProvider videoProvider, ILogger logger)
     /// Copies each video property and its title from the master onto a language branch, so the
     /// branch shows the master's video under the master's title.
     /// </summary>
-    internal static void CopyVideoTitles(object master, object branch, IReadOnlyDictionary<string, VideoSource> videos)
+    internal static void CopyVideos(object master, object branch, IReadOnlyDictionary<string, VideoSource> videos)
     {
         foreach (var name in videos.Keys)
         {

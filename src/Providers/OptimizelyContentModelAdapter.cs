@@ -106,7 +106,7 @@ public sealed class OptimizelyContentModelAdapter : IContentModelAdapter
     {
         // Without the content type machinery, fall back to the parameterless constructor.
         if (_contentTypeRepository is null || _blockFactory is null || _contentDataBuilder is null)
-            return System.Activator.CreateInstance(blockType)!;
+            return Activator.CreateInstance(blockType)!;
 
 #pragma warning disable CS0618
         // Resolve the registered ContentType, and have Optimizely construct the block the way

@@ -16,7 +16,7 @@ public sealed class BogusPropertyMap(IOptions<BogusGeneratorMapOptions> options)
 {
     // First match wins, so the more specific words come first: "CompanyName" is a company, not
     // a person, and "ButtonText" a short label, not a paragraph.
-    private static readonly (string[] Words, Func<Faker, string> Generate)[] _strings =
+    private static readonly (string[] Words, Func<Faker, string> Generate)[] _stringRules =
     [
         (["Email"], f => f.Internet.Email()),
         (["Url", "Link", "Href"], f => f.Internet.Url()),
@@ -51,7 +51,7 @@ public sealed class BogusPropertyMap(IOptions<BogusGeneratorMapOptions> options)
     {
         if (type == typeof(string))
         {
-            foreach (var (words, generate) in _strings)
+            foreach (var (words, generate) in _stringRules)
             {
                 if (words.Any(w => name.Contains(w, StringComparison.OrdinalIgnoreCase)))
                 {

@@ -141,7 +141,7 @@ public sealed class SeededMediaWriter
         // reached.
         var media = (MediaData)method.Invoke(this.contentRepository, [folder])!;
 
-        if (media as IContent is not { } content)
+        if (media is not IContent content)
         {
             throw new InvalidOperationException(
                 $"ContentSeeder: GetDefault returned a type that does not implement IContent for '{mediaType.FullName}'.");

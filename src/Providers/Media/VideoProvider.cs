@@ -87,7 +87,7 @@ public sealed class VideoProvider(
                 VideoSourceKind.Sample => await ResolveSampleAsync(source, ct).ConfigureAwait(false),
                 VideoSourceKind.Links => Pick(
                     "list:" + string.Join('|', source.Links), source.Links.Select(ToVideo).ToList()),
-                var _ => await ResolveFeedAsync(source, ct).ConfigureAwait(false),
+                _ => await ResolveFeedAsync(source, ct).ConfigureAwait(false),
             };
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -272,7 +272,7 @@ public sealed class VideoProvider(
             "https://vimeo.com/channels/" + Uri.EscapeDataString(source.Id) + "/videos/rss",
         VideoSourceKind.VimeoUser =>
             "https://vimeo.com/" + Uri.EscapeDataString(source.Id) + "/videos/rss",
-        var _ => throw new InvalidOperationException($"{source.Kind} has no feed."),
+        _ => throw new InvalidOperationException($"{source.Kind} has no feed."),
     };
 
     /// <summary>Reads a RSS/Atom feed into videos, in document order.</summary>
