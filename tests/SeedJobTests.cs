@@ -11,6 +11,7 @@ using EPiServer.DataAccess;
 using EPiServer.Security;
 using EPiServer.VisualBuilder;
 using EPiServer.VisualBuilder.Compositions;
+using EPiServer.Web.Routing;
 using ExampleHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -263,7 +264,7 @@ public sealed class SeedJobTests : IAsyncLifetime
     [Fact]
     public async Task MenuListsTheDashboardForCmsAdmins()
     {
-        var menu = await _host.CreateClient().GetFromJsonAsync<JsonElement>("/episerver/menu");
+        var menu = await _host.CreateClient().GetFromJsonAsync<JsonElement>(StandInRoutes.Menu);
 
         var item = Assert.Single(menu.EnumerateArray(), i => i.GetProperty("text").GetString() == "Content Seeder");
         Assert.Equal("/contentseeder/", item.GetProperty("url").GetString());
@@ -279,10 +280,10 @@ public sealed class SeedJobTests : IAsyncLifetime
         var start = Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage));
         var archive = repository.GetDefault<ArticlePage>(ContentReference.RootPage);
         archive.Name = "Archive";
-        var archiveRef = repository.Save(archive, EPiServer.DataAccess.SaveAction.Publish, EPiServer.Security.AccessLevel.NoAccess);
+        var archiveRef = repository.Save(archive, SaveAction.Publish, AccessLevel.NoAccess);
         var editorPage = repository.GetDefault<ArticlePage>(start.ContentLink);
         editorPage.Name = "Editor's own";
-        var editorRef = repository.Save(editorPage, EPiServer.DataAccess.SaveAction.Publish, EPiServer.Security.AccessLevel.NoAccess);
+        var editorRef = repository.Save(editorPage, SaveAction.Publish, AccessLevel.NoAccess);
         // A page record left partial before its save names no page.
         await _host.Services.GetRequiredService<ISeedTracker>().InsertAsync(new ContentSeederRecord
         {
@@ -310,7 +311,7 @@ public sealed class SeedJobTests : IAsyncLifetime
         await SendAsync(new SeedCommand(null));
         var again = repository.GetDefault<ArticlePage>(Assert.Single(Loader.GetChildren<StartPage>(ContentReference.RootPage)).ContentLink);
         again.Name = "Editor's second";
-        var againRef = repository.Save(again, EPiServer.DataAccess.SaveAction.Publish, EPiServer.Security.AccessLevel.NoAccess);
+        var againRef = repository.Save(again, SaveAction.Publish, AccessLevel.NoAccess);
         Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync("/api/contentseeder/delete?editorContent=anyway", null)).StatusCode);
 
         await WaitForOperationAsync();

@@ -50,9 +50,9 @@ public static class StandInExtensions
         {
             var authorization = context.RequestServices.GetService<IAuthorizationService>();
             var items = new List<MenuItem>();
-            foreach (var provider in MenuProviderTypes())
+            foreach (var providerType in MenuProviderTypes())
             {
-                var menu = (IMenuProvider)ActivatorUtilities.CreateInstance(context.RequestServices, provider);
+                var menu = (IMenuProvider)ActivatorUtilities.CreateInstance(context.RequestServices, providerType);
                 foreach (var item in menu.GetMenuItems())
                 {
                     if (item.AuthorizationPolicy is null
